@@ -384,6 +384,12 @@ namespace Tartarus
             if (currentBehaviourStateIndex == 0) DoAnimationClientRpc("stopChase"); else DoAnimationClientRpc("alert");
         }
 
+        [ClientRpc]
+        public void ChangeStateClientRpc(State state)
+        {
+            stateType = state;
+        }
+
         [ClientRpc(Delivery = RpcDelivery.Unreliable)]
         public void DoAnimationClientRpc(string animationName)
         {

@@ -268,11 +268,11 @@ namespace Tartarus
         /// </summary>
         bool FoundClosestPlayerInRange(float range, float senseRange)
         {
-            TargetClosestPlayer(bufferDistance: 1.5f, needLineOfSight: true);
+            TargetClosestPlayer(bufferDistance: 1.5f, requireLineOfSight: true);
             if (targetPlayer == null)
             {
                 // Couldn't see a player, so we check if a player is in sensing distance instead
-                TargetClosestPlayer(bufferDistance: 1.5f, needLineOfSight: false);
+                TargetClosestPlayer(bufferDistance: 1.5f, requireLineOfSight: false);
                 range = senseRange;
             }
 
@@ -603,6 +603,12 @@ namespace Tartarus
         public void PlaySoundClientRpc(int index)
         {
             creatureSFX.PlayOneShot(audioClips[index]);
+        }
+
+        [ClientRpc]
+        public void ChangeStateClientRpc(State state)
+        {
+            stateType = state;
         }
 
         [ClientRpc(Delivery = RpcDelivery.Unreliable)]

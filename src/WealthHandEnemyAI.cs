@@ -408,6 +408,12 @@ namespace Tartarus
         //   |____|_  /|____|   \__|_|__/
         //          \/
 
+        [ClientRpc]
+        public void ChangeStateClientRpc(State state)
+        {
+            stateType = state;
+        }
+
         [ClientRpc(Delivery = RpcDelivery.Unreliable)]
         public void DoAnimationClientRpc(string animationName)
         {
