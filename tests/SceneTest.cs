@@ -44,7 +44,7 @@ public abstract class SceneTest
     {
         var go = new GameObject(name ?? typeof(T).Name);
         go.transform.position = position;
-        return go.AddComponent<T>();
+        return go.transform as T ?? go.AddComponent<T>();
     }
 
     protected static T Add<T>(Component on) where T : Component => on.gameObject.AddComponent<T>();
@@ -95,6 +95,29 @@ public abstract class SceneTest
         if (clientId == 0) GameNetworkManager.Instance.localPlayerController = player;
         return player;
     }
+
+    protected static Transform Child(Component of, Vector3 localPosition, float scale = 1)
+    {
+        var child = new GameObject("Child").transform;
+        child.SetParent(of.transform, false);
+        (child.localPosition, child.localScale) = (localPosition, Vector3.one * scale);
+        return child;
+    }
+
+    /// <summary>An enemy as its prefab holds it: agent, animator, voices, seven clips, compass and attack area.</summary>
+    protected static T Enemy<T>(Vector3 position) where T : EnemyAI
+    {
+        var enemy = Add<T>(position);
+        Add<NetworkObject>(enemy);
+        enemy.agent = Add<UnityEngine.AI.NavMeshAgent>(enemy);
+        enemy.creatureAnimator = Add<Animator>(enemy);
+        (enemy.creatureVoice, enemy.creatureSFX, enemy.dieSFX) = (Add<AudioSource>(enemy), Add<AudioSource>(enemy), Clip("die"));
+        enemy.skinnedMeshRenderers = new[] { Add<SkinnedMeshRenderer>(enemy) };
+        return Set(enemy, ("audioClips", Enumerable.Range(0, 7).Select(i => Clip("clip" + i)).ToList()), ("deathParticles", Add<ParticleSystem>(enemy)),
+            ("turnCompass", Child(enemy, Vector3.zero)), ("attackArea", Child(enemy, new Vector3(0, 0, 1.5f), 1.5f)));
+    }
+
+    protected static float Dissolve(EnemyAI enemy) => enemy.skinnedMeshRenderers[0].materials[0].GetFloat("_DissolveAmount");
 
     protected static void Run(float seconds, float deltaTime = 0.02f) => World.Run(seconds, deltaTime);
 }
