@@ -388,6 +388,8 @@ namespace Tartarus
         public void ChangeStateClientRpc(State state)
         {
             stateType = state;
+            // TakeDamage reads the base class's index, where 0 is Wander as in State.
+            currentBehaviourStateIndex = (int)state;
         }
 
         [ClientRpc(Delivery = RpcDelivery.Unreliable)]

@@ -125,7 +125,7 @@ namespace Tartarus
             if (IsOwner && gettingFarthestNodeFromPlayerAsync && closestSeenPlayer != null)
             {
                 Transform position;
-                int minRange = timeSinceAlert < 0.5f ? 30 : 10;
+                int minRange = timeSinceAlerted < 0.5f ? 30 : 10;
                 // The call repeats each frame until gotFarthestNodeAsync is true; only the owner
                 // runs it, and DoAIInterval hands ownership to the closest seen player's client.
                 position = ChooseFarthestNodeFromPosition(closestSeenPlayer.transform.position, true, 0, true, minRange);

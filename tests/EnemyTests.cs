@@ -59,18 +59,22 @@ public class EnemyTests : SceneTest
         Assert.Equal("clip5", shadow.creatureSFX.clip.name);
     }
 
-    [Fact]
-    public void TheNormalShadowIsHurtByAHitThatDoesNotKill()
+    [Theory]
+    [InlineData(0, "stopChase")]
+    [InlineData(2, "alert")]
+    public void TheNormalShadowIsHurtByAHitThatDoesNotKill(int state, string reaction)
     {
         var shadow = Shadow();
+        Player(new Vector3(0, 0, 30));
         World.Frame(0.02f);
+        shadow.ChangeStateClientRpc((NormalShadowAI.State)state);
 
         shadow.HitEnemy(1);
         Run(1.1f);
 
         Assert.Equal(2, shadow.enemyHP);
         Assert.Equal(new[] { "clip2" }, Voice(shadow));
-        Assert.Equal(new[] { "startWalk", "takeDamage", "stopChase" }, shadow.creatureAnimator.triggers);
+        Assert.Equal(new[] { "startWalk", "takeDamage", reaction }, shadow.creatureAnimator.triggers);
         Assert.False(shadow.isEnemyDead);
     }
 
