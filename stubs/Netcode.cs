@@ -19,9 +19,7 @@ namespace Unity.Netcode
     {
         public static NetworkManager Singleton { get; private set; }
         public readonly List<GameObject> NetworkPrefabs = new List<GameObject>();
-        public ulong LocalClientId => 0;
         public bool IsServer => true;
-        public bool IsHost => true;
 
         void Awake() => Singleton = this;
 
@@ -51,9 +49,7 @@ namespace Unity.Netcode
     {
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public bool IsServer => true;
-        public bool IsHost => true;
         public bool IsOwner => NetworkObject == null || NetworkObject.IsOwner;
-        public ulong OwnerClientId => NetworkObject == null ? 0 : NetworkObject.OwnerClientId;
     }
 
     public struct NetworkObjectReference

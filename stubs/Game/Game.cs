@@ -7,9 +7,9 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 
-public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution, Kicking, Burning }
+public enum CauseOfDeath { Unknown, Bludgeoning, Mauling, Gunshots, Electrocution, Burning }
 
-public enum ScreenShakeType { Big, Small, Long, VeryStrong }
+public enum ScreenShakeType { Big, Small }
 
 public enum LevelWeatherType { None = -1, DustClouds, Rainy, Stormy, Foggy, Flooded, Eclipsed }
 
@@ -20,7 +20,6 @@ public interface IHittable
 
 public class SelectableLevel
 {
-    public string PlanetName;
     public LevelWeatherType currentWeather = LevelWeatherType.None;
 }
 
@@ -31,8 +30,8 @@ public class GameNetworkManager : MonoBehaviour
 
     void Awake() => Instance = this;
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    void Start() => Debug.Log("GameNetworkManager started");
+    // Patched by the plug-in's StartUpPatch.
+    void Start() { }
 }
 
 public class HangarShipDoor : NetworkBehaviour

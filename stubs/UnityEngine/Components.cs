@@ -86,8 +86,6 @@ namespace UnityEngine.AI
             return true;
         }
 
-        public float remainingDistance => Vector3.Distance(transform.position, destination);
-
         void Update()
         {
             if (hasPath) transform.position = Vector3.MoveTowards(transform.position, destination, speed * Time.deltaTime);

@@ -207,7 +207,6 @@ namespace UnityEngine
         }
 
         public void StopCoroutine(IEnumerator routine) => StopCoroutine(coroutines.FirstOrDefault(c => c.routine == routine));
-        public void StopAllCoroutines() => coroutines.ToList().ForEach(StopCoroutine);
 
         internal void StepCoroutines()
         {
@@ -360,14 +359,11 @@ namespace UnityEngine
         public static void InitState(int seed) => random = new System.Random(seed);
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : random.Next(minInclusive, maxExclusive);
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * Math.Min(1f, random.Next() / (float)(int.MaxValue - 1));
-        public static float value => Range(0f, 1f);
     }
 
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.WriteLine(message);
     }
 
     [AttributeUsage(AttributeTargets.Field)] public class SerializeField : Attribute { }

@@ -35,7 +35,6 @@ namespace UnityEngine
     {
         public Collider collider { get; internal set; }
         public Vector3 point { get; internal set; }
-        public float distance { get; internal set; }
         public Transform transform => collider.transform;
     }
 
@@ -86,7 +85,7 @@ namespace UnityEngine
                 }
                 if (enter > exit || b.Contains(start) || enter >= best) continue;
                 best = enter;
-                hitInfo = new RaycastHit { collider = collider, point = start + d * enter, distance = d.magnitude * enter };
+                hitInfo = new RaycastHit { collider = collider, point = start + d * enter };
             }
             return hitInfo.collider != null;
         }
