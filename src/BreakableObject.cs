@@ -71,13 +71,13 @@ namespace Tartarus
             { possibleDrops = possibleDropsBlock6; }
             
 
-            // Int Range excludes its max, so both rolls give 0 to 100 and are compared against
+            // Int Range excludes its max, so both rolls give 1 to 100 and are compared against
             // percent config values.
-            int randomForTarot = UnityEngine.Random.Range(0, 101);
+            int randomForTarot = UnityEngine.Random.Range(1, 101);
 
             if (randomForTarot <= Plugin.TarotSpawnChance.Value)
             {
-                int rarity = UnityEngine.Random.Range(0, 101);
+                int rarity = UnityEngine.Random.Range(1, 101);
                 
 
                 // A second roll chooses between the shared world card and a card from this floor's

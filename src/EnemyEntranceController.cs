@@ -43,9 +43,9 @@ namespace Tartarus
 
                 for(int i = 0; i < RoundManager.Instance.SpawnedEnemies.Count; i++)
                 {
-                    // Range(0, 100) yields 0 to 99 and is rolled separately for each spawned
+                    // Range(1, 101) yields 1 to 100 and is rolled separately for each spawned
                     // enemy.
-                    int random = Random.Range(0, 100);
+                    int random = Random.Range(1, 101);
 
                     if (random <= Plugin.EnemyEntranceTeleportUseChance.Value)
                     {

@@ -205,9 +205,8 @@ namespace Tartarus
 
             // Other Configs
             EnemyEntranceTeleport = Config.Bind<bool>("Other", "Enemies can use the initial entrance", true, "Configure whether enemies can use the initial entrance that brings you to the actual entrance hub.");
-            // This setting is clamped to 0 to 100. The two strings are joined with no space
-            // between "them" and "to".
-            EnemyEntranceTeleportUseChance = Config.Bind<int>("Other", "Chance for enemies to use the initial entrance", 20, new ConfigDescription("Configure the spawn chance in % of an enemy using the initial entrance that brings them" +
+            // This setting is clamped to 0 to 100.
+            EnemyEntranceTeleportUseChance = Config.Bind<int>("Other", "Chance for enemies to use the initial entrance", 20, new ConfigDescription("Configure the spawn chance in % of an enemy using the initial entrance that brings them " +
                                                                                                                                                             "to the entrance hub when close enough. (0% - 100%", new AcceptableValueRange<int>(0, 100)));
         }
 

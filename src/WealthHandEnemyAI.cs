@@ -322,9 +322,9 @@ namespace Tartarus
         [ServerRpc]
         public void DeathServerRpc()
         {
-            // Integer Range excludes its upper bound, so the roll is 0 to 100; a chance of 25
-            // succeeds on 26 of the 101 values.
-            var roll = UnityEngine.Random.Range(0, 101);
+            // Integer Range excludes its upper bound, so the roll is 1 to 100; a chance of 25
+            // succeeds on 25 of the 100 values.
+            var roll = UnityEngine.Random.Range(1, 101);
             if (roll <= Plugin.WorldTarotSpawnChance.Value)
             {
                 GameObject temp = Instantiate(worldTarot, turnCompass.transform.position, transform.rotation);

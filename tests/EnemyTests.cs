@@ -135,12 +135,12 @@ public class EnemyTests : SceneTest
     }
 
     [Theory]
-    [InlineData(0, "Drop(Clone)", 10)]
+    [InlineData(0, "Drop(Clone)", 13)]
     [InlineData(100, "World(Clone)", 20)]
     public void TheWealthHandDiesDroppingItsRewardAndDissolves(int worldChance, string drop, int rarity)
     {
         var hand = WealthHand();
-        (Plugin.WorldTarotSpawnChance.Value, Plugin.WealthHandRewardRarity.Value) = (worldChance, 10);
+        Plugin.WorldTarotSpawnChance.Value = worldChance;
         Random.InitState(1);
         World.Frame(0.02f);
 
@@ -152,5 +152,9 @@ public class EnemyTests : SceneTest
         Assert.Equal(new[] { "clip2", "clip1", "die" }, Voice(hand));
         Run(3.1f);
         Assert.Equal(1f, Dissolve(hand));
+
+        for (int i = 0; i < 300; i++)
+            hand.DeathServerRpc();
+        Assert.All(Object.FindObjectsOfType<TarotCard>(), c => Assert.Equal((drop, rarity), (c.name, c.tarotRarity)));
     }
 }

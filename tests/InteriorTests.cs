@@ -70,17 +70,24 @@ public class InteriorTests : SceneTest
     }
 
     [Fact]
-    public void ABreakableObjectWithNoDropStillBreaks()
+    public void ABreakableObjectDropsCardsAtItsPercentChancesAndAlwaysBreaks()
     {
         var breakable = Breakable();
         Plugin.TarotSpawnChance.Value = 0;
         Random.InitState(1);
         World.Frame(0.02f);
 
-        Hit(breakable);
-
-        Assert.Equal(new[] { "Break" }, breakable.GetComponent<Animator>().triggers);
+        for (int i = 0; i < 300; i++)
+            Hit(breakable);
+        Assert.Equal(300, breakable.GetComponent<Animator>().triggers.Count);
         Assert.Null(Object.FindObjectOfType<TarotCard>());
+
+        (Plugin.TarotSpawnChance.Value, Plugin.WorldTarotSpawnChance.Value) = (30, 0);
+        for (int i = 0; i < 300; i++)
+            Hit(breakable);
+        var cards = Object.FindObjectsOfType<TarotCard>();
+        Assert.InRange(cards.Length, 70, 110);
+        Assert.DoesNotContain(cards, c => c.name == "World(Clone)");
     }
 
     EnterAnimationController EnterAnimation()
@@ -117,20 +124,28 @@ public class InteriorTests : SceneTest
         Assert.Equal(0, Plugin.moonEntryPlayCount);
     }
 
-    [Fact]
-    public void EnemiesAreWarpedBetweenTheEntranceAndTheExit()
+    EnemyEntranceController Entrance(int useChance)
     {
-        (Plugin.EnemyEntranceTeleport.Value, Plugin.EnemyEntranceTeleportUseChance.Value) = (true, 100);
+        (Plugin.EnemyEntranceTeleport.Value, Plugin.EnemyEntranceTeleportUseChance.Value) = (true, useChance);
         var entrance = Add<EnemyEntranceController>();
         entrance.entranceCollider = Box(Add<Transform>(new Vector3(0, 0, 0)), Vector3.one);
         entrance.exitCollider = Box(Add<Transform>(new Vector3(100, 0, 0)), Vector3.one);
-        var enemies = new[] { 5, 95, 50 }.Select(x =>
-        {
-            var enemy = Add<Enemy>(new Vector3(x, 0, 0));
-            Add<NavMeshAgent>(enemy).speed = 0;
-            RoundManager.Instance.SpawnedEnemies.Add(enemy);
-            return enemy;
-        }).ToList();
+        return entrance;
+    }
+
+    static List<Enemy> Enemies(params int[] xs) => xs.Select(x =>
+    {
+        var enemy = Add<Enemy>(new Vector3(x, 0, 0));
+        Add<NavMeshAgent>(enemy).speed = 0;
+        RoundManager.Instance.SpawnedEnemies.Add(enemy);
+        return enemy;
+    }).ToList();
+
+    [Fact]
+    public void EnemiesAreWarpedBetweenTheEntranceAndTheExit()
+    {
+        Entrance(100);
+        var enemies = Enemies(5, 95, 50);
 
         Run(1.1f);
 
@@ -139,14 +154,19 @@ public class InteriorTests : SceneTest
     }
 
     [Fact]
-    public void TheEnemyEntranceIsOffWithItsSetting()
+    public void TheEnemyEntranceIsOffWithItsSettingAndWarpsNoneAtZeroChance()
     {
         Plugin.EnemyEntranceTeleport.Value = false;
-        var entrance = Add<EnemyEntranceController>();
+        var off = Add<EnemyEntranceController>();
         World.Frame(0.02f);
-        Plugin.EnemyEntranceTeleport.Value = true;
+        Assert.False(off.gameObject.activeSelf);
 
-        Assert.False(entrance.gameObject.activeSelf);
+        Entrance(0).checkTeleportInterval = 0;
+        var enemy = Enemies(5).Single();
+        Random.InitState(1);
+        Run(8f);
+
+        Assert.Equal(5f, enemy.transform.position.x);
     }
 
     [Fact]

@@ -17,6 +17,7 @@ public class PluginTests : SceneTest
         var saved = File.ReadAllText(configPath);
         Assert.Contains("Enemies can use the initial entrance = True", saved);
         Assert.Contains("The Reaper gun damage = 7", saved);
+        Assert.Contains("that brings them to the entrance hub", saved);
         Assert.Equal(new[] { "PhysicsRegion1", "PhysicsRegion2" }, new[] { Plugin.physicsRegion1.name, Plugin.physicsRegion2.name });
         Assert.NotNull(Plugin.physicsRegion1.GetComponent<NetworkObject>());
         Assert.True(Plugin.Harmony.GetPatchedMethods().Count() >= 2);

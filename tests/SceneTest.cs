@@ -13,7 +13,7 @@ using Xunit;
 namespace Tartarus.Tests;
 
 /// <summary>
-/// Loads the plug-in once per process (its Harmony is static) from a .cfg holding two saved
+/// Loads the plug-in once per process (its Harmony is static) from a .cfg holding three saved
 /// values, then gives each test a cleared scene with the game's managers in it.
 /// </summary>
 public abstract class SceneTest
@@ -25,7 +25,7 @@ public abstract class SceneTest
     static SceneTest()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(configPath));
-        File.WriteAllText(configPath, "[Tarot Cards]\nTarot card spawn chance = 250\n\n[The Reaper Options]\nThe Reaper gun damage = 7\n");
+        File.WriteAllText(configPath, "[Tarot Cards]\nTarot card spawn chance = 250\n\n[The Reaper Options]\nThe Reaper gun damage = 7\n\n[Wealth Hand Options]\nWealth Hand reward rarity = 13\n");
         plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
     }
 
