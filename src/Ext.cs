@@ -17,12 +17,12 @@ namespace Tartarus
             then();
         }
 
+        /// <summary>
+        /// 24 random bits fill a float's mantissa exactly, so the result stays below max.
+        /// </summary>
         public static float CryptoRandomFloat(float min, float max)
         {
-            byte[] bytes = new byte[4];
-            using (RandomNumberGenerator generator = RandomNumberGenerator.Create())
-                generator.GetBytes(bytes);
-            return min + (max - min) * (BitConverter.ToUInt32(bytes, 0) / (float)uint.MaxValue);
+            return min + (max - min) * (RandomNumberGenerator.GetInt32(1 << 24) / (float)(1 << 24));
         }
 
         /// <summary>
