@@ -74,10 +74,7 @@ namespace UnityEngine
                 float enter = 0, exit = 1;
                 for (int axis = 0; axis < 3 && enter <= exit; axis++)
                 {
-                    float s = axis == 0 ? start.x : axis == 1 ? start.y : start.z;
-                    float v = axis == 0 ? d.x : axis == 1 ? d.y : d.z;
-                    float lo = axis == 0 ? b.min.x : axis == 1 ? b.min.y : b.min.z;
-                    float hi = axis == 0 ? b.max.x : axis == 1 ? b.max.y : b.max.z;
+                    float s = start[axis], v = d[axis], lo = b.min[axis], hi = b.max[axis];
                     if (v == 0) { if (s < lo || s > hi) exit = -1; continue; }
                     float t1 = (lo - s) / v, t2 = (hi - s) / v;
                     enter = System.Math.Max(enter, System.Math.Min(t1, t2));
