@@ -68,10 +68,11 @@ public class Block2TentacleController : NetworkBehaviour
             }));
         }, 4f, () =>
         {
-            // Clears exploring when the outer wait ends, so a later trigger entry can start a new
-            // search.
+            // Clears exploring and canKill when the outer wait ends, so a later trigger entry
+            // starts a new search with its warning.
             if (exploring)
                 exploring = false;
+            canKill = false;
         }));
     }
 

@@ -15,11 +15,12 @@ public class Block4SpearDetect : NetworkBehaviour
     [SerializeField] private Transform grabPosition;
 
     /// <summary>
-    /// Runs every physics step while a player is inside, so a request goes out each step.
+    /// Runs once as a player enters, and only on that player's own client, so one request goes
+    /// out for each player.
     /// </summary>
-    void OnTriggerStay(Collider other)
+    void OnTriggerEnter(Collider other)
     {
-        if (other.CompareTag("Player"))
+        if (other.CompareTag("Player") && other.GetComponent<PlayerControllerB>().IsOwner)
         {
             CheckAnimationGrabPlayerServerRpc(new NetworkBehaviourReference(other.GetComponent<PlayerControllerB>()));
         }

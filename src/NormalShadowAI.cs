@@ -42,6 +42,7 @@ namespace Tartarus
         private float timeSinceAlerted;
         private Vector3 StalkPos;
         private bool isDeadAnimationDone;
+        private Coroutine swingAttackCoroutine;
         [Header("State")]
         public State stateType;
 
@@ -235,7 +236,7 @@ namespace Tartarus
             // began over a second ago and the player is within 4 units.
             if (enemyRandom.Next(0, 1) == 0 && timeSinceAttacking > 1f && (Vector3.Distance(transform.position, targetPlayer.transform.position) < 4))
             {
-                StartCoroutine(SwingAttack());
+                swingAttackCoroutine = StartCoroutine(SwingAttack());
             }
             else
             {
@@ -297,7 +298,7 @@ namespace Tartarus
                 {
                     DeathServerRpc();
                     // Don't run this on clients as KillEnemyOnOwnerClient() handles it
-                    StopCoroutine(SwingAttack());
+                    if (swingAttackCoroutine != null) StopCoroutine(swingAttackCoroutine);
                     if (searchCoroutine != null) StopCoroutine(searchCoroutine);
                     KillEnemyOnOwnerClient();
                 }

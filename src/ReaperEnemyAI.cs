@@ -106,6 +106,8 @@ namespace Tartarus
         Vector3 StalkPos;
         System.Random enemyRandom;
         bool hasTriggeredShockOnItem = false;
+        Coroutine gunAttackCoroutine;
+        Coroutine swingAttackCoroutine;
         public override void Update()
         {
             base.Update();
@@ -164,7 +166,7 @@ namespace Tartarus
                 if (frozenPlayer.health != frozenPlayerPreviousHealth)
                 {
                     frozenPlayer = null;
-                    var iceBreakParticle = Instantiate(iceBreakSkillParticle, targetPlayer.transform.position, iceBreakSkillParticle.transform.rotation);
+                    var iceBreakParticle = Instantiate(iceBreakSkillParticle, frozenPlayerPosition, iceBreakSkillParticle.transform.rotation);
                     if (instantiatedIceSkillParticle != null)
                         Destroy(instantiatedIceSkillParticle);
                 }
@@ -236,7 +238,7 @@ namespace Tartarus
                     // (otherwise) we are still targeting the same player, so continue to stalk
                     if (Vector3.Distance(transform.position, targetPlayer.transform.position) < swingDistance)
                     {
-                        StartCoroutine(SwingAttack());
+                        swingAttackCoroutine = StartCoroutine(SwingAttack());
                         ChangeStateClientRpc(State.SwingAttackInProgress);
                         break;
                     }
@@ -316,7 +318,7 @@ namespace Tartarus
             // since any attack. Failing that, another 1-in-3 draw casts a skill after 1 s.
             if (enemyRandom.Next(0, 3) == 0 && timeSinceShooting > 5f && timeSinceAttacking > 1f && Vector3.Distance(transform.position, targetPlayer.transform.position) > 10f)
             {
-                StartCoroutine(GunAttack());
+                gunAttackCoroutine = StartCoroutine(GunAttack());
             }
 			else if (enemyRandom.Next(0, 3) == 0 && (timeSinceAttacking > 1f))
 			{
@@ -505,8 +507,10 @@ namespace Tartarus
 
 					// We need to stop our search coroutine, because the game does not do that by default.
 					DeathServerRpc();
-					StopCoroutine(GunAttack());
-					StopCoroutine(SwingAttack());
+					if (gunAttackCoroutine != null)
+						StopCoroutine(gunAttackCoroutine);
+					if (swingAttackCoroutine != null)
+						StopCoroutine(swingAttackCoroutine);
 					if (searchCoroutine != null)
 						StopCoroutine(searchCoroutine);
 					KillEnemyOnOwnerClient();
@@ -649,6 +653,8 @@ namespace Tartarus
                         continue;
                     }
                     PlayerControllerB playerControllerB = MeetsStandardPlayerCollisionConditions(player);
+                    if (playerControllerB == null)
+                        continue;
                     playerControllerB.externalForceAutoFade = Vector3.zero;
                     if (electrocutedPlayer != null)
                     {
@@ -774,7 +780,7 @@ namespace Tartarus
                                         if (playerControllerB == frozenPlayer)
                                         {
                                             frozenPlayer = null;
-                                            var skillBritzleParticle = Instantiate(iceBreakSkillParticle, targetPlayer.transform.position, iceBreakSkillParticle.transform.rotation);
+                                            var skillBritzleParticle = Instantiate(iceBreakSkillParticle, playerControllerB.transform.position, iceBreakSkillParticle.transform.rotation);
                                         }
                                     }
                                 }));
@@ -890,7 +896,8 @@ namespace Tartarus
 
 				if (bullets > 0)
 				{
-					StartCoroutine(Ext.WaitAndDo(() =>
+					// Kept as the gun attack's coroutine, so a death stops the rest of the volley.
+					gunAttackCoroutine = StartCoroutine(Ext.WaitAndDo(() =>
 					{
 						
 					}, timeBetweenShots, () =>

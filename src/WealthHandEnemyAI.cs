@@ -1,7 +1,8 @@
 /*
  * Runs a creature that roams until it sees a player within 25 units, freezes and turns toward them
- * for 0.7 seconds, then keeps fleeing toward the node farthest from the closest player it has
- * seen. DoAIInterval drives the states. On the owning client, Update finishes the farthest-node
+ * for 0.7 seconds, then flees toward the node farthest from the closest player it has seen,
+ * until that player is over 10 units away more than five seconds after it was picked.
+ * DoAIInterval drives the states. On the owning client, Update finishes the farthest-node
  * lookup that Run requests through gettingFarthestNodeFromPlayerAsync and later reads from
  * farthestNodeFromTargetPlayer. On death the owner calls DeathServerRpc, which spawns one
  * networked card and then has every client run the dissolve coroutine.
@@ -257,7 +258,7 @@ namespace Tartarus
                             targetNode = position;
                             SetDestinationToPosition(targetNode.position);
                         }
-                        else if (avoidPlayersTimer > 5 && Vector3.Distance(eye.position, closestSeenPlayer.transform.position) > 10)
+                        if (avoidPlayersTimer > 5 && Vector3.Distance(eye.position, closestSeenPlayer.transform.position) > 10)
                         {
                             LogIfDebugBuild("Stop Target Player");
                             StartSearch(transform.position);

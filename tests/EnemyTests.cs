@@ -82,7 +82,10 @@ public class EnemyTests : SceneTest
     public void TheNormalShadowDiesDroppingACardAndDissolves()
     {
         var shadow = Shadow();
-        World.Frame(0.02f);
+        var player = Player(new Vector3(0, 0, 2));
+        shadow.stateType = NormalShadowAI.State.Chase;
+        for (int i = 0; i < 500 && shadow.stateType != NormalShadowAI.State.Attack; i++) World.Frame(0.02f);
+        Run(0.6f);
 
         shadow.HitEnemy(3);
 
@@ -96,6 +99,7 @@ public class EnemyTests : SceneTest
         Assert.InRange(Dissolve(shadow), 0.4f, 0.6f);
         Run(1.6f);
         Assert.Equal(1f, Dissolve(shadow));
+        Assert.Equal(100, player.health);
     }
 
     WealthHandEnemyAI WealthHand()
@@ -128,6 +132,8 @@ public class EnemyTests : SceneTest
         player.transform.position = new Vector3(0, 0, -20);
         Run(0.7f);
         Assert.Equal(new Vector3(0, 0, 40), hand.agent.destination);
+        Run(3.5f);
+        Assert.Equal("wander", hand.creatureAnimator.triggers.Last());
 
         Player(new Vector3(0, 0, hand.transform.position.z + 3), 1);
         Run(0.4f);

@@ -66,6 +66,20 @@ public class ReaperTests : SceneTest
         RunUntil(reaper, ReaperEnemyAI.State.SearchingForPlayer);
     }
 
+    [Fact]
+    public void ASwingLandingOnAPlayerWhoDiedMeanwhileHurtsNoOne()
+    {
+        var player = Player(new Vector3(0, 0, 2));
+        var reaper = Reaper(player);
+        RunUntil(reaper, ReaperEnemyAI.State.SwingAttackInProgress);
+        player.KillPlayer(Vector3.zero);
+
+        Run(1.6f);
+
+        Assert.Contains("clip3", Sounds(reaper));
+        Assert.Equal(Vector3.zero, player.externalForceAutoFade);
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
@@ -89,6 +103,22 @@ public class ReaperTests : SceneTest
         Assert.True(reaper.leftGunFlare.isPlaying && reaper.rightGunFlare.isPlaying);
         Assert.False(reaper.bulletLeft.gameObject.activeSelf);
         Assert.Equal((ReaperEnemyAI.State.StickingInFrontOfPlayer, 6f), (reaper.stateType, reaper.bullets));
+    }
+
+    [Fact]
+    public void AReaperKilledMidVolleyFiresNoMore()
+    {
+        var player = Player(new Vector3(0, 0, 15));
+        var reaper = Reaper(player, 0);
+        Set(reaper, ("timeSinceShooting", 6f), ("timeSinceAttacking", 2f));
+        Run(0.7f);
+
+        reaper.HitEnemy(3);
+        var health = player.health;
+        Run(1.5f);
+
+        Assert.InRange(health, 1, 99);
+        Assert.Equal(health, player.health);
     }
 
     [Fact]

@@ -117,6 +117,23 @@ public class TrapTests : SceneTest
         Assert.False(second.isPlayerDead);
     }
 
+    [Fact]
+    public void ASearchThatFindsNoOneWarnsTheNextPlayerAgain()
+    {
+        var tentacle = Tentacle();
+        var player = Player(new Vector3(1, 0, 0));
+        World.Frame(0.02f);
+        player.transform.position = new Vector3(10, 0, 0);
+        Run(5);
+
+        player.transform.position = new Vector3(1, 0, 0);
+        Run(0.2f);
+        Assert.False(player.isPlayerDead);
+        Assert.Equal(new[] { "Explore", "Explore" }, Get<Animator>(tentacle, "animator").triggers);
+        Run(0.5f);
+        Assert.True(player.isPlayerDead);
+    }
+
     (Block4PressurePlateController plate, Block4SpearController spear) SpearRoom()
     {
         var trap = Add<Block4TileTrapController>();
@@ -193,11 +210,12 @@ public class TrapTests : SceneTest
         var pin = Add<Transform>(new Vector3(0, 3, 0));
         Set(detect, ("audioSource", Add<AudioSource>(detect)), ("spearStabSound", Clip("stab")), ("grabPosition", pin));
         var player = Player(new Vector3(0.5f, 0, 0));
+        Player(new Vector3(-0.5f, 0, 0), 1);
 
         Run(0.2f);
 
         Assert.True(player.isPlayerDead);
-        Assert.Equal("stab", Get<AudioSource>(detect, "audioSource").oneShots[0].name);
+        Assert.Equal("stab", Assert.Single(Get<AudioSource>(detect, "audioSource").oneShots).name);
         Assert.Equal(pin, player.deadBody.attachedTo);
         Assert.Equal(player.deadBody.bodyParts[6], player.deadBody.attachedLimb);
         Assert.True(player.deadBody.canBeGrabbedBackByPlayers && player.deadBody.matchPositionExactly);
