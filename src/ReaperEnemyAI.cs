@@ -166,7 +166,7 @@ namespace Tartarus
                 if (frozenPlayer.health != frozenPlayerPreviousHealth)
                 {
                     frozenPlayer = null;
-                    var iceBreakParticle = Instantiate(iceBreakSkillParticle, frozenPlayerPosition, iceBreakSkillParticle.transform.rotation);
+                    Instantiate(iceBreakSkillParticle, frozenPlayerPosition, iceBreakSkillParticle.transform.rotation);
                     if (instantiatedIceSkillParticle != null)
                         Destroy(instantiatedIceSkillParticle);
                 }
@@ -536,11 +536,10 @@ namespace Tartarus
         [ClientRpc]
         public void SpawnItemClientRpc(int scrapValueSpawned, NetworkObjectReference objectSpawned)
         {
-            NetworkObject objectSpawned2;
-            objectSpawned.TryGet(out objectSpawned2);
+            objectSpawned.TryGet(out NetworkObject spawnedObject);
             // Every client sets the scrap value, so the item shows the same worth everywhere. Each
             // client also adds it to the level's scrap total.
-            objectSpawned2.GetComponent<GrabbableObject>().SetScrapValue(scrapValueSpawned);
+            spawnedObject.GetComponent<GrabbableObject>().SetScrapValue(scrapValueSpawned);
             RoundManager.Instance.totalScrapValueInLevel += scrapValueSpawned;
         }
 
@@ -631,11 +630,10 @@ namespace Tartarus
         public void DamagePlayerClientRpc()
         {
             timeSinceHittingLocalPlayer = 0;
-            // OverlapBox reads this value as a layer bit mask, so 8 selects layer index 3, not
-            // layer 8. The box takes lossyScale as half extents, so it spans twice attackArea's
-            // world scale.
-            int layer = 8;// so much for traditional culling
-            Collider[] hitColliders = Physics.OverlapBox(attackArea.position, attackArea.lossyScale, Quaternion.identity, layer, QueryTriggerInteraction.Ignore); // Gets all the colliders in a large box around the enemy in the player layer.
+            // OverlapBox reads this value as a layer bit mask, so 8 selects layer 3. The box takes
+            // lossyScale as half extents, so it spans twice attackArea's world scale.
+            int hitMask = 8;// so much for traditional culling
+            Collider[] hitColliders = Physics.OverlapBox(attackArea.position, attackArea.lossyScale, Quaternion.identity, hitMask, QueryTriggerInteraction.Ignore); // Gets all the colliders in a large box around the enemy in the player layer.
             if (hitColliders.Length != 0)
             {
 				// Only the server sends the hit sound, so it plays once rather than once per
@@ -709,9 +707,9 @@ namespace Tartarus
                 instantiatedIceSkillParticle = particleInstance;
             particleInstance.GetComponent<FollowSelectedPlayer>().targetPlayerTransform = playerControllerB.transform;
             
-            int layer = 8;// so much for traditional culling
+            int hitMask = 8;// so much for traditional culling
             // Unlike the swing, this box is centred on the targeted player.
-            Collider[] hitColliders = Physics.OverlapBox(playerControllerB.transform.position, attackArea.lossyScale, Quaternion.identity, layer, QueryTriggerInteraction.Ignore); // Gets all the colliders in a large box around the target player in the player layer.
+            Collider[] hitColliders = Physics.OverlapBox(playerControllerB.transform.position, attackArea.lossyScale, Quaternion.identity, hitMask, QueryTriggerInteraction.Ignore); // Gets all the colliders in a large box around the target player in the player layer.
             if (hitColliders.Length != 0)
             {
                 foreach (Collider player in hitColliders)
@@ -748,7 +746,7 @@ namespace Tartarus
                                         electrocutedPlayer = null;
                                     }
                                 }));
-                            })); ;
+                            }));
                         break;
                         case 1: //Ice
                             StartCoroutine(Ext.WaitAndDo(() =>
@@ -780,11 +778,11 @@ namespace Tartarus
                                         if (playerControllerB == frozenPlayer)
                                         {
                                             frozenPlayer = null;
-                                            var skillBritzleParticle = Instantiate(iceBreakSkillParticle, playerControllerB.transform.position, iceBreakSkillParticle.transform.rotation);
+                                            Instantiate(iceBreakSkillParticle, playerControllerB.transform.position, iceBreakSkillParticle.transform.rotation);
                                         }
                                     }
                                 }));
-                            })); ;
+                            }));
                         break;
                         case 2: //Fire
                             playerControllerB.DamagePlayer(Plugin.ReaperFireSkillDamage.Value, hasDamageSFX: true, callRPC: true, CauseOfDeath.Burning);
@@ -883,13 +881,13 @@ namespace Tartarus
                     }
                     // The same line is cast again to check whether it ended on a Player-tagged
                     // object before damage is sent.
-                    if (Physics.Linecast(startPosition.position, aim, out RaycastHit hit2, bulletLayerMask.value))
+                    if (Physics.Linecast(startPosition.position, aim, out RaycastHit playerHit, bulletLayerMask.value))
                     {
-                        if (targetPlayer != null && hit2.transform.gameObject.CompareTag("Player"))
+                        if (targetPlayer != null && playerHit.transform.gameObject.CompareTag("Player"))
                         {
                             LogIfDebugBuild("Bullet hit player!");
                             timeSinceHittingLocalPlayer = 0f;
-                            DamagePlayerClientRpc(targetPlayer, hit2.transform.gameObject);
+                            DamagePlayerClientRpc(targetPlayer, playerHit.transform.gameObject);
                         }
                     }
                 }
@@ -916,12 +914,12 @@ namespace Tartarus
         }
 
         [ClientRpc]
-        public void DamagePlayerClientRpc(NetworkBehaviourReference playerRef, NetworkObjectReference hit2Ref)
+        public void DamagePlayerClientRpc(NetworkBehaviourReference playerRef, NetworkObjectReference hitObjectRef)
         {
             PlayerControllerB playerControllerB;
             playerRef.TryGet(out playerControllerB);
             NetworkObject networkObject;
-            hit2Ref.TryGet(out networkObject);
+            hitObjectRef.TryGet(out networkObject);
             // Only the client whose local player was hit applies damage. The 60 / distance hit
             // force and 32 / distance push give 6 and 3.2 at 10 units.
             if (playerControllerB == GameNetworkManager.Instance.localPlayerController)
