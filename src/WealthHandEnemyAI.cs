@@ -125,17 +125,16 @@ namespace Tartarus
             // This is the case for owning clients, but we want to host to run this frame as well.
             if (IsOwner && gettingFarthestNodeFromPlayerAsync && closestSeenPlayer != null)
             {
-                Transform position;
                 int minRange = timeSinceAlerted < 0.5f ? 30 : 10;
                 // The call repeats each frame until gotFarthestNodeAsync is true; only the owner
                 // runs it, and DoAIInterval hands ownership to the closest seen player's client.
-                position = ChooseFarthestNodeFromPosition(closestSeenPlayer.transform.position, true, 0, true, minRange);
+                Transform farthestNode = ChooseFarthestNodeFromPosition(closestSeenPlayer.transform.position, true, 0, true, minRange);
 
                 // While the lookup is pending this return also skips the timer updates below for
                 // that frame.
                 if (!gotFarthestNodeAsync) return;
 
-                farthestNodeFromTargetPlayer = position;
+                farthestNodeFromTargetPlayer = farthestNode;
                 // Storing the result and clearing the flag together lets the next Run interval
                 // consume exactly this node.
                 gettingFarthestNodeFromPlayerAsync = false;
@@ -248,14 +247,14 @@ namespace Tartarus
                         }
 
                         // We do this after the above check to change the time-out for the next time this function is called.
-                        Transform position = farthestNodeFromTargetPlayer;
+                        Transform farthestNode = farthestNodeFromTargetPlayer;
                         // Clearing it here makes the next interval request a new lookup, giving a
                         // cycle of request, consume, request.
                         farthestNodeFromTargetPlayer = null;
 
-                        if (position != null)
+                        if (farthestNode != null)
                         {
-                            targetNode = position;
+                            targetNode = farthestNode;
                             SetDestinationToPosition(targetNode.position);
                         }
                         if (avoidPlayersTimer > 5 && Vector3.Distance(eye.position, closestSeenPlayer.transform.position) > 10)
@@ -328,13 +327,13 @@ namespace Tartarus
             var roll = UnityEngine.Random.Range(1, 101);
             if (roll <= Plugin.WorldTarotSpawnChance.Value)
             {
-                GameObject temp = Instantiate(worldTarot, turnCompass.transform.position, transform.rotation);
-                if (temp != null)
+                GameObject tarot = Instantiate(worldTarot, turnCompass.transform.position, transform.rotation);
+                if (tarot != null)
                 {
                     // The object is spawned over the network before its rarity is written;
                     // destroyWithScene false keeps it when the scene unloads.
-                    temp.GetComponent<NetworkObject>().Spawn(destroyWithScene: false);
-                    temp.GetComponent<TarotCard>().tarotRarity = 20;
+                    tarot.GetComponent<NetworkObject>().Spawn(destroyWithScene: false);
+                    tarot.GetComponent<TarotCard>().tarotRarity = 20;
                 }
             }            
             else
@@ -342,11 +341,11 @@ namespace Tartarus
                 // possibleDrops must not be empty: Range(0, 0) returns 0 and the index would be
                 // out of range.
                 var rand = UnityEngine.Random.Range(0, possibleDrops.Count);
-                GameObject temp = Instantiate(possibleDrops[rand], turnCompass.transform.position, transform.rotation);
-                if (temp != null)
+                GameObject tarot = Instantiate(possibleDrops[rand], turnCompass.transform.position, transform.rotation);
+                if (tarot != null)
                 {
-                    temp.GetComponent<NetworkObject>().Spawn(destroyWithScene: false);
-                    temp.GetComponent<TarotCard>().tarotRarity = Plugin.WealthHandRewardRarity.Value;
+                    tarot.GetComponent<NetworkObject>().Spawn(destroyWithScene: false);
+                    tarot.GetComponent<TarotCard>().tarotRarity = Plugin.WealthHandRewardRarity.Value;
                 }
             }
 
@@ -398,8 +397,6 @@ namespace Tartarus
             {
                 material.SetFloat("_DissolveAmount", 1);
             }
-
-            yield break;
         }
 
         //  __________________________  
