@@ -26,14 +26,14 @@ namespace Tartarus
                 return value;
             }
 
-            // val2 starts out different from value, so the loop runs at least once.
-            float val2 = value + 1f;
+            // previousValue starts out different from value, so the loop runs at least once.
+            float previousValue = value + 1f;
             
             // Fractional values shift by max - min and stop once a pass changes nothing, so
             // Wrap(5.5, 0, 5) gives 0.5.
-            while (value != val2)
+            while (value != previousValue)
             {
-                val2 = value;
+                previousValue = value;
                 if (value < min)
                     value = max - (min - value);
                 else if (value > max)
@@ -63,11 +63,11 @@ namespace Tartarus
                 return value;
             }
 
-            int newMax = value + 1;
+            int previousValue = value + 1;
 
-            while (value != newMax)
+            while (value != previousValue)
             {
-                newMax = value;
+                previousValue = value;
                 if (value < min)
                     value = max - (min - value);
                 else if (value > max)
