@@ -36,7 +36,7 @@ public class Block2FloodTrapController : MonoBehaviour
         StartCoroutine(Ext.WaitAndDo(() => { }, 1f, () =>
         {
             // Only colliders on layer 6 are tested.
-            int mask = 1 << 6;  // Value: 64;
+            int mask = 1 << 6;
             // OverlapBox takes half extents, so the tested box is twice the detect box's local
             // scale, and it stays axis-aligned whatever the detect box's rotation.
             Collider[] colliders = Physics.OverlapBox(purpleIdolDetectBox.position, purpleIdolDetectBox.localScale, Quaternion.identity, mask);

@@ -70,8 +70,7 @@ public class Block2TentacleController : NetworkBehaviour
         {
             // Clears exploring and canKill when the outer wait ends, so a later trigger entry
             // starts a new search with its warning.
-            if (exploring)
-                exploring = false;
+            exploring = false;
             canKill = false;
         }));
     }
